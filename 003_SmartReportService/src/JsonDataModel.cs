@@ -84,4 +84,30 @@ namespace SmartReportService
         /// </summary>
         public List<Metadata> metadata { get; set; }
     }
+
+    /// <summary>
+    /// One keyboard_meta item: its values are written as "label: value" lines in the box at x, y, width, height.
+    /// </summary>
+    public class KeyboardData
+    {
+        public List<ValueData> value { get; set; }
+        public string x { get; set; }
+        public string y { get; set; }
+        public string width { get; set; }
+        public string height { get; set; }
+        public List<KeyboardMetaData> ba_meta { get; set; }
+    }
+
+    /// <summary>
+    /// One ba_meta item of a keyboard_meta item: is_type 2 holds pen strokes in value, 1 a check mark at x, y.
+    /// </summary>
+    public class KeyboardMetaData
+    {
+        public string x { get; set; }
+        public string y { get; set; }
+        public string width { get; set; }
+        public string height { get; set; }
+        public int is_type { get; set; }
+        public string value { get; set; }
+    }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the company's web API (company_api_url), which can't be had here.
 // Usage: mono ApiServer.exe PORT DATA_FOLDER
-// The queues are JSON files in DATA_FOLDER (kroll_queue.json, ...), each row with "status": "pending" until
+// The queues are JSON files in DATA_FOLDER (kroll_queue.json, print_queue.json, ...), each row with "status": "pending" until
 // it is answered; answers are written back into the row and every call's body is appended to calls.log.
 using System;
 using System.Collections.Generic;
@@ -29,6 +29,8 @@ namespace ApiServer
             {
                 { "GetKrollQueue", body => Pending("kroll_queue.json", body) },
                 { "UpdateKrollQueue", body => Answer("kroll_queue.json", "id", body) },
+                { "GetPrintQueue", body => SameShape(Pending("print_queue.json", body)) },
+                { "UpdatePrintQueue", body => Answer("print_queue.json", "print_queue_id", body) },
             };
         }
 
@@ -101,6 +103,15 @@ namespace ApiServer
         {
             return new JArray(Load(file).Where(row => (string)row["status"] == "pending"
                 && (string)row["store_code"] == (string)body["store_code"]));
+        }
+
+        /// <summary>
+        /// The pending rows with the same keys as the first: the API sends pages of one kind (pen or keyboard) per answer
+        /// </summary>
+        private JToken SameShape(JToken rows)
+        {
+            Func<JToken, string> shape = row => string.Join(",", ((JObject)row).Properties().Select(p => p.Name).OrderBy(n => n));
+            return new JArray(rows.Where(row => shape(row) == shape(rows.First())));
         }
 
         /// <summary>Marks the row whose key matches as done and keeps what was sent in it</summary>
