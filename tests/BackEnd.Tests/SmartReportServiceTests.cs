@@ -37,6 +37,8 @@ namespace BackEnd.Tests
         {
             env.SetRegistry("SmartReport", "user_name", "report", "store_code", "S100", "store_name", "Main St", "machine_id", "M1");
             Directory.CreateDirectory("C:/SmartReport/PDF");
+            if (Directory.Exists("TempImages"))
+                Directory.Delete("TempImages", true);
             int jobs = CupsJobs();
             SmartAppManager manager = new SmartAppManager();
             manager.objtimer_Elapsed(null);   // pen pages
