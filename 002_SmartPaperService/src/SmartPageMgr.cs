@@ -1236,7 +1236,9 @@ namespace SmartPaperService
 
             file.WriteLine(command3);
             file.Close();
-            startInfo.FileName = batfile;
+            startInfo.FileName = "cmd.exe";
+            startInfo.Arguments = "/c \"" + batfile + "\"";
+            startInfo.UseShellExecute = false;
             startInfo.WorkingDirectory = PDFPath;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             Process p1 = new System.Diagnostics.Process();
@@ -1254,8 +1256,8 @@ namespace SmartPaperService
 
         private static bool IsInsideFolder(string baseFolder, string path)
         {
-            string root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(path);
+            string root = Path.GetFullPath(baseFolder.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for the company's web API (company_api_url), which can't be had here.
 // Usage: mono ApiServer.exe PORT DATA_FOLDER
-// The queues are JSON files in DATA_FOLDER (kroll_queue.json, print_queue.json, ...), each row with "status": "pending" until
+// The queues are JSON files in DATA_FOLDER (kroll_queue.json, print_queue.json, paper_queue.json, licenses.json, ...), each row with "status": "pending" until
 // it is answered; answers are written back into the row and every call's body is appended to calls.log.
+// Uploaded pages go to papers.json; DATA_FOLDER/files holds the forms and licence files that /files/NAME serves.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +32,15 @@ namespace ApiServer
                 { "UpdateKrollQueue", body => Answer("kroll_queue.json", "id", body) },
                 { "GetPrintQueue", body => SameShape(Pending("print_queue.json", body)) },
                 { "UpdatePrintQueue", body => Answer("print_queue.json", "print_queue_id", body) },
+                { "GetPaperQueue", PaperOrder },
+                { "GetCurrentLicense", body => new JArray(Load("licenses.json").Where(l => (string)l["status"] == "open"
+                    && (string)l["facility_code"] == (string)body["facility_code"] && (string)l["paper_template_code"] == (string)body["paper_template_code"]).Take(1)) },
+                { "ReserveLicense", body => Update("licenses.json", "licence_code", body, "last_page_address", body["page_address"]) },
+                { "CloseLicense", body => Update("licenses.json", "licence_code", body, "status", "closed") },
+                { "CreatePaperInfo", body => Record("papers.json", "paper", body) },
+                { "CreateMetaInfo", body => Record("papers.json", "meta", body) },
+                { "GetPackingSlip", PackingSlip },
+                { "UpdatePaperQueueStatus", body => Update("paper_queue.json", "id", new JObject { { "id", (string)body["queue_id"] } }, "log", body["log"], "done") },
             };
         }
 
@@ -63,6 +73,14 @@ namespace ApiServer
             try
             {
                 string action = context.Request.Url.AbsolutePath.Trim('/');
+                if (action.StartsWith("files/"))
+                {
+                    // the blank forms and licence files that the *_url values name
+                    byte[] file = File.ReadAllBytes(Path.Combine(folder, "files", Path.GetFileName(action)));
+                    context.Response.OutputStream.Write(file, 0, file.Length);
+                    context.Response.Close();
+                    return;
+                }
                 string text = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 JObject body = text.Length == 0 ? new JObject() : JObject.Parse(text);
                 lock (sync)
@@ -72,6 +90,9 @@ namespace ApiServer
                     if (!actions.ContainsKey(action))
                         throw new InvalidOperationException("unknown action " + action);
                     JToken data = actions[action](body);
+                    foreach (JValue url in data == null ? new JValue[0] : data.SelectTokens("$..*").OfType<JValue>()
+                        .Where(v => v.Path.EndsWith("_url") && ((string)v ?? "").StartsWith("/")).ToArray())
+                        url.Value = context.Request.Url.GetLeftPart(UriPartial.Authority) + (string)url;
                     answer = data == null
                         ? new JObject { { "status", "fail" }, { "message", "not found" } }
                         : new JObject { { "status", "success" }, { "data", data } };
@@ -112,6 +133,70 @@ namespace ApiServer
         {
             Func<JToken, string> shape = row => string.Join(",", ((JObject)row).Properties().Select(p => p.Name).OrderBy(n => n));
             return new JArray(rows.Where(row => shape(row) == shape(rows.First())));
+        }
+
+        /// <summary>The oldest pending order of the store: the order, its residents and its form's fields</summary>
+        private JToken PaperOrder(JObject body)
+        {
+            JObject order = (JObject)Pending("paper_queue.json", body).FirstOrDefault();
+            if (order == null)
+                return new JObject();
+            JObject orderData = (JObject)order.DeepClone();
+            orderData.Remove("patients");
+            orderData.Remove("fields");
+            orderData.Remove("log");
+            return new JObject { { "patternOrderData", new JArray(orderData) }, { "patientData", order["patients"] }, { "paperTypeFieldsData", order["fields"] } };
+        }
+
+        /// <summary>Sets one value of the row whose key matches (and its status, when given)</summary>
+        private JToken Update(string file, string key, JObject body, string name, JToken value, string status = null)
+        {
+            JArray rows = Load(file);
+            JObject row = rows.OfType<JObject>().FirstOrDefault(r => (string)r[key] == (string)body[key]);
+            if (row == null)
+                return null;
+            row[name] = value;
+            if (status != null)
+                row["status"] = status;
+            Save(file, rows);
+            return row;
+        }
+
+        /// <summary>Keeps what was sent, as one more row</summary>
+        private JToken Record(string file, string kind, JObject body)
+        {
+            JArray rows = Load(file);
+            JObject row = new JObject(body.Properties().Where(p => !p.Name.StartsWith("company_")));
+            row["kind"] = kind;
+            rows.Add(row);
+            Save(file, rows);
+            return new JObject { { "page_address", body["page_address"] } };
+        }
+
+        /// <summary>The order's packing slip as a PDF (base64): the order, then each page printed with its resident</summary>
+        private JToken PackingSlip(JObject body)
+        {
+            JObject order = Load("paper_queue.json").OfType<JObject>().FirstOrDefault(o => (string)o["id"] == (string)body["queue_id"]);
+            if (order == null)
+                return null;
+            List<string> lines = new List<string> { "Packing slip - order " + order["id"] + ", batch " + order["batch_code"],
+                order["facility_name"] + ", " + order["unit_name"] + " - " + order["paper_type_code"], "" };
+            foreach (JObject meta in Load("papers.json").OfType<JObject>().Where(p => (string)p["kind"] == "meta" && (string)p["queue_id"] == (string)body["queue_id"]))
+            {
+                JToken resident = JArray.Parse((string)meta["meta_data"]).FirstOrDefault();
+                lines.Add("Page " + meta["page_count"] + "  " + meta["page_address"] + "  " + (resident == null ? "blank form" : resident["patient_fname"] + " " + resident["patient_lname"]));
+            }
+            using (PdfSharpCore.Pdf.PdfDocument document = new PdfSharpCore.Pdf.PdfDocument())
+            using (PdfSharpCore.Drawing.XGraphics graphics = PdfSharpCore.Drawing.XGraphics.FromPdfPage(document.AddPage()))
+            using (MemoryStream pdf = new MemoryStream())
+            {
+                PdfSharpCore.Drawing.XFont font = new PdfSharpCore.Drawing.XFont("Arial", 11);
+                for (int i = 0; i < lines.Count; i++)
+                    graphics.DrawString(lines[i], font, PdfSharpCore.Drawing.XBrushes.Black, 50, 60 + 16 * i);
+                graphics.Dispose();
+                document.Save(pdf);
+                return Convert.ToBase64String(pdf.ToArray());
+            }
         }
 
         /// <summary>Marks the row whose key matches as done and keeps what was sent in it</summary>

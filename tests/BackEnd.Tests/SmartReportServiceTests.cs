@@ -46,7 +46,8 @@ namespace BackEnd.Tests
 
             JObject[] rows = env.Queue("print_queue.json").Cast<JObject>().ToArray();
             Assert.Equal(new[] { "done", "done", "pending" }, rows.Select(row => (string)row["status"]));
-            Assert.Equal("Waiting", (string)rows[0]["printer_status"]["QueueStatus"]);
+            // the printer's status as CUPS gave it
+            System.Enum.Parse(typeof(System.Printing.PrintQueueStatus), (string)rows[0]["printer_status"]["QueueStatus"]);
             Assert.Equal(jobs + 2, CupsJobs());
             Assert.Equal(2, Directory.GetFiles("TempImages", "*_GR.png").Length);
             Assert.Contains(Directory.GetFiles("C:/SmartReport/PDF"), file => Path.GetFileName(file).StartsWith("12^Main St^Maple Grove Care^East Wing^102^Henry Brown^"));

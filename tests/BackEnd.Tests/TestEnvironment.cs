@@ -18,14 +18,17 @@ namespace BackEnd.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string ApiUrl;
+        public static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
         private readonly ApiServer.Server server;
 
         public TestEnvironment()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
-            Directory.CreateDirectory(Folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            // the Windows shell stand-in that runs the services' batch files
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Data, "../../../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Directory.CreateDirectory(Path.Combine(Folder, "files"));
+            foreach (string file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories))
+                File.Copy(file, Path.Combine(Folder, file.Substring(Data.Length + 1)));
 
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -55,6 +58,11 @@ namespace BackEnd.Tests
         public JArray Queue(string file)
         {
             return JArray.Parse(File.ReadAllText(Path.Combine(Folder, file)));
+        }
+
+        public void SetQueue(string file, JArray rows)
+        {
+            File.WriteAllText(Path.Combine(Folder, file), rows.ToString());
         }
 
         public string Calls()
