@@ -81,6 +81,8 @@ namespace BackEnd.Tests
             Assert.Equal("71.0.12.7", (string)env.Queue("licenses.json")[0]["last_page_address"]);
             Assert.Contains("last_page=\"71.0.12.6\"", File.ReadAllText("PaperLicense/F1/control.xml"));
             Assert.Equal(4, Directory.GetFiles("PrintFiles", "*-PS.pdf").Length);
+            // the background image of the filled form shows the resident's fields that the blank form's lacks
+            Assert.NotEqual(File.ReadAllBytes("PrintFiles/Paper-21-1-MAR2-P101.png"), File.ReadAllBytes("PrintFiles/Paper-21-1-MAR2-P101-mt.png"));
             Assert.Equal(patternJobs + 4, CupsJobs("Pattern"));
             Assert.Equal(slipJobs + 1, CupsJobs("PDF"));
             Assert.True(File.Exists("PrintFiles/Paper-21-B7.pdf"));
@@ -105,6 +107,24 @@ namespace BackEnd.Tests
             Assert.Equal("closed", (string)licenses[0]["status"]);
             Assert.Equal(new[] { "71.0.12.9", "71.0.13.0", "71.0.13.1" }, Pages("paper", "22"));
             Assert.Equal("71.0.13.1", (string)licenses[1]["last_page_address"]);
+        }
+
+        [Fact]
+        public void MissingLicenseFileGivesNoPageAddress()
+        {
+            string page = new SmartLicenseLib.PaperLicenseMgr().GeneratePatternFile("PaperLicense/none", "L9.oal", "L9", "T1", "0", 1, "F1", "", "", "M1", null, 0, 0);
+            Assert.DoesNotContain(".", page);
+        }
+
+        [Fact]
+        public void FilesInsideTheFolderPassWithEitherSeparator()
+        {
+            MethodInfo inside = typeof(SmartPageMgr).GetMethod("IsInsideFolder", BindingFlags.Static | BindingFlags.NonPublic);
+            string folder = Directory.GetCurrentDirectory() + "\\FormPDF";
+            Assert.True((bool)inside.Invoke(null, new object[] { folder, folder + "\\MAR-2.pdf" }));
+            Assert.True((bool)inside.Invoke(null, new object[] { folder + "/", folder + "/MAR-2.pdf" }));
+            Assert.False((bool)inside.Invoke(null, new object[] { folder, folder + "\\..\\SmartPaperService.exe.config" }));
+            Assert.False((bool)inside.Invoke(null, new object[] { folder, folder + "Old\\MAR-2.pdf" }));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace BackEnd.Tests
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
             // the Windows shell stand-in that runs the services' batch files
-            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Data, "../../../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Data, "../../../../../../stubs/windows")) + ":" + Environment.GetEnvironmentVariable("PATH"));
             Directory.CreateDirectory(Path.Combine(Folder, "files"));
             foreach (string file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories))
                 File.Copy(file, Path.Combine(Folder, file.Substring(Data.Length + 1)));
