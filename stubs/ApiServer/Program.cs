@@ -187,13 +187,14 @@ namespace ApiServer
                 lines.Add("Page " + meta["page_count"] + "  " + meta["page_address"] + "  " + (resident == null ? "blank form" : resident["patient_fname"] + " " + resident["patient_lname"]));
             }
             using (PdfSharpCore.Pdf.PdfDocument document = new PdfSharpCore.Pdf.PdfDocument())
-            using (PdfSharpCore.Drawing.XGraphics graphics = PdfSharpCore.Drawing.XGraphics.FromPdfPage(document.AddPage()))
             using (MemoryStream pdf = new MemoryStream())
             {
-                PdfSharpCore.Drawing.XFont font = new PdfSharpCore.Drawing.XFont("Arial", 11);
-                for (int i = 0; i < lines.Count; i++)
-                    graphics.DrawString(lines[i], font, PdfSharpCore.Drawing.XBrushes.Black, 50, 60 + 16 * i);
-                graphics.Dispose();
+                using (PdfSharpCore.Drawing.XGraphics graphics = PdfSharpCore.Drawing.XGraphics.FromPdfPage(document.AddPage()))
+                {
+                    PdfSharpCore.Drawing.XFont font = new PdfSharpCore.Drawing.XFont("Arial", 11);
+                    for (int i = 0; i < lines.Count; i++)
+                        graphics.DrawString(lines[i], font, PdfSharpCore.Drawing.XBrushes.Black, 50, 60 + 16 * i);
+                }
                 document.Save(pdf);
                 return Convert.ToBase64String(pdf.ToArray());
             }

@@ -70,6 +70,7 @@ namespace BackEnd.Tests
             env.SetQueue("licenses.json", Licenses("71.0.12.3"));
             env.SetQueue("paper_queue.json", new JArray(Order("21")));
             int patternJobs = CupsJobs("Pattern"), slipJobs = CupsJobs("PDF");
+            File.WriteAllText("C:/logs/queue.log", "an earlier order\n");   // where NLog writes
             Tick();
 
             string[] addresses = { "71.0.12.4", "71.0.12.5", "71.0.12.6", "71.0.12.7" };
@@ -90,6 +91,7 @@ namespace BackEnd.Tests
             JObject order = (JObject)env.Queue("paper_queue.json")[0];
             Assert.Equal("done", (string)order["status"]);
             Assert.Contains("Queue # 21", (string)order["log"]);
+            Assert.DoesNotContain("an earlier order", (string)order["log"]);
             // QosMode ON: the printer's supply levels went with the queue request
             JObject request = env.Calls().Split('\n').Where(line => line.Contains("\"GetPaperQueue\"")).Select(line => (JObject)JObject.Parse(line)["body"]).Last();
             Assert.Equal("127.0.0.1", (string)request["printer_ip"]);
