@@ -21,6 +21,7 @@ namespace ApiServer
         private readonly string folder;
         private readonly Dictionary<string, Func<JObject, JToken>> actions;
         private readonly object sync = new object();
+        private int turn;
 
         public Server(int port, string folder)
         {
@@ -127,12 +128,15 @@ namespace ApiServer
         }
 
         /// <summary>
-        /// The pending rows with the same keys as the first: the API sends pages of one kind (pen or keyboard) per answer
+        /// The pending rows of one shape (the same keys): the API sends pages of one kind (pen or keyboard) per answer,
+        /// and answers take turns among the kinds still pending
         /// </summary>
         private JToken SameShape(JToken rows)
         {
             Func<JToken, string> shape = row => string.Join(",", ((JObject)row).Properties().Select(p => p.Name).OrderBy(n => n));
-            return new JArray(rows.Where(row => shape(row) == shape(rows.First())));
+            List<string> shapes = rows.Select(shape).Distinct().OrderBy(s => s).ToList();
+            string next = shapes.Count == 0 ? null : shapes[turn++ % shapes.Count];
+            return new JArray(rows.Where(row => shape(row) == next));
         }
 
         /// <summary>The oldest pending order of the store: the order, its residents and its form's fields</summary>

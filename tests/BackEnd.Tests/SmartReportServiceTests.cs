@@ -41,8 +41,8 @@ namespace BackEnd.Tests
                 Directory.Delete("TempImages", true);
             int jobs = CupsJobs();
             SmartAppManager manager = new SmartAppManager();
-            manager.objtimer_Elapsed(null);   // pen pages
-            manager.objtimer_Elapsed(null);   // keyboard pages
+            manager.objtimer_Elapsed(null);   // the pages of one kind (pen or keyboard)
+            manager.objtimer_Elapsed(null);   // the pages of the other kind
 
             JObject[] rows = env.Queue("print_queue.json").Cast<JObject>().ToArray();
             Assert.Equal(new[] { "done", "done", "pending" }, rows.Select(row => (string)row["status"]));
