@@ -56,7 +56,7 @@ namespace SmartKrollService
 
         string asmLocation = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(SmartKrollMgr)).Location);
         System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null);
-        System.Security.AccessControl.FileSystemAccessRule accessRule = new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.Write, System.Security.AccessControl.AccessControlType.Allow);
+        System.Security.AccessControl.FileSystemAccessRule accessRule = new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow);
 
         if (!string.IsNullOrEmpty(asmLocation) && System.IO.Directory.Exists(asmLocation))
         {

@@ -124,148 +124,159 @@ namespace SmartKrollService
                 
                     foreach (DataRow row in krollTable.Rows)
                     {
+                        try
+                        {
+                            patient_xml = "";
+                            rx_xml = "";
+                            facilityxml = "";
                         
-                        queue_id = row["id"].ToString();
-                        request_type = row["with_patient"].ToString();
-                        facility_code = row["ref_facility_code"].ToString();
-                        facility_name = row["ref_facility_name"].ToString();
+                            queue_id = row["id"].ToString();
+                            request_type = row["with_patient"].ToString();
+                            facility_code = row["ref_facility_code"].ToString();
+                            facility_name = row["ref_facility_name"].ToString();
 
 
-                        SRHKRollLib.FacilityInfo fi = new FacilityInfo();
+                            SRHKRollLib.FacilityInfo fi = new FacilityInfo();
     
-                        if (facility_code == "")
-                        {
-                            facility_code = fi.GetFacilityID(facility_name).ToString();
-                        }
+                            if (facility_code == "")
+                            {
+                                facility_code = fi.GetFacilityID(facility_name).ToString();
+                            }
                         
-                        if (request_type == "0" || request_type == "1" || request_type == "2" || request_type == "3" || request_type == "4")
-                        {
-                            using (StreamWriter outputFile = new StreamWriter("c:\\logs\\facility.txt"))
+                            if (request_type == "0" || request_type == "1" || request_type == "2" || request_type == "3" || request_type == "4")
                             {
-
-                                facilityxml = fi.GetFacilityInfo(Int32.Parse(facility_code), facility_name);
-
-                                int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
-
-                                if (KrollDebug == 1)
+                                using (StreamWriter outputFile = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]) == 1 ? new StreamWriter("c:\\logs\\facility.txt") : null)
                                 {
-                                    try
-                                    {
-                                        outputFile.WriteLine(facilityxml);
-                                        Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
-                                    }
-                                    catch (Exception)
-                                    {
-                                        Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
-                                    }
 
+                                    facilityxml = fi.GetFacilityInfo(Int32.Parse(facility_code), facility_name);
+
+                                    int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
+
+                                    if (KrollDebug == 1)
+                                    {
+                                        try
+                                        {
+                                            outputFile.WriteLine(facilityxml);
+                                            Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
+                                        }
+
+                                    }
                                 }
                             }
-                        }
 
 
-                        if (request_type == "1" )
-                        {
-                            PatientInfo p = new PatientInfo();
+                            if (request_type == "1" )
+                            {
+                                PatientInfo p = new PatientInfo();
                             
-                            using (StreamWriter outputFile = new StreamWriter("c:\\logs\\pat.txt"))
-                            {
-                                patient_xml = p.GetPatientInfo(Int32.Parse(facility_code), facility_name);
-
-                                int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
-
-                                if (KrollDebug == 1)
+                                using (StreamWriter outputFile = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]) == 1 ? new StreamWriter("c:\\logs\\pat.txt") : null)
                                 {
-                                    try
-                                    {
-                                        outputFile.WriteLine(patient_xml);
-                                        Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
-                                    }
-                                    catch (Exception)
-                                    {
-                                        Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
-                                    }
+                                    patient_xml = p.GetPatientInfo(Int32.Parse(facility_code), facility_name);
 
+                                    int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
+
+                                    if (KrollDebug == 1)
+                                    {
+                                        try
+                                        {
+                                            outputFile.WriteLine(patient_xml);
+                                            Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
+                                        }
+
+                                    }
                                 }
                             }
-                        }
 
-                        if (request_type == "3")
-                        {
-                            Logger.Trace("Queue for 3");
-                            PatientInfo p = new PatientInfo();
-
-                            using (StreamWriter outputFile = new StreamWriter("c:\\logs\\Rx.txt"))
+                            if (request_type == "3")
                             {
-                                rx_xml = p.GetRXInfo(0, Int32.Parse(facility_code));
+                                Logger.Trace("Queue for 3");
+                                PatientInfo p = new PatientInfo();
 
-                                int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
-
-                                if (KrollDebug == 1)
+                                using (StreamWriter outputFile = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]) == 1 ? new StreamWriter("c:\\logs\\Rx.txt") : null)
                                 {
-                                    try
-                                    {
-                                        outputFile.WriteLine(rx_xml);
-                                        Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
-                                    }
-                                    catch (Exception)
-                                    {
-                                        Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
-                                    }
+                                    rx_xml = p.GetRXInfo(0, Int32.Parse(facility_code));
 
+                                    int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
+
+                                    if (KrollDebug == 1)
+                                    {
+                                        try
+                                        {
+                                            outputFile.WriteLine(rx_xml);
+                                            Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
+                                        }
+
+                                    }
+                                    patient_xml = rx_xml;
                                 }
-                                patient_xml = rx_xml;
                             }
-                        }
 
-                        if (request_type == "4")
-                        {
-                            Logger.Trace("Queue for 4");
-                            PatientInfo p = new PatientInfo();
+                            if (request_type == "4")
+                            {
+                                Logger.Trace("Queue for 4");
+                                PatientInfo p = new PatientInfo();
 
-                            String meta_info = row["meta_info"].ToString();
+                                String meta_info = row["meta_info"].ToString();
                             
-                            string[] meta_info_data = meta_info.Split(',');
+                                string[] meta_info_data = meta_info.Split(',');
 
-                            using (StreamWriter outputFile = new StreamWriter("c:\\logs\\Rx.txt"))
-                            {
-
-                                string my_return_value = "[";
-
-                                for (int i = 0; i < meta_info_data.Length; i++)
+                                using (StreamWriter outputFile = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]) == 1 ? new StreamWriter("c:\\logs\\Rx.txt") : null)
                                 {
-                                    my_return_value += "{";
 
-                                    my_return_value += "\"patient_id\":\"" + meta_info_data[i] + "\",";
+                                    string my_return_value = "[";
 
-                                    string xml_return_value = p.GetRXInfo(Int32.Parse(meta_info_data[i]), Int32.Parse(facility_code));
-
-                                    my_return_value += "\"rxdata\":" + xml_return_value;
-                                    my_return_value += "},";
-                                }
-                                my_return_value = my_return_value.Remove(my_return_value.Length - 1, 1);
-                                my_return_value += "]";
-                                rx_xml = my_return_value;
-
-                                int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
-
-                                if (KrollDebug == 1)
-                                {
-                                    try
+                                    for (int i = 0; i < meta_info_data.Length; i++)
                                     {
-                                        outputFile.WriteLine(rx_xml);
-                                        Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
-                                    }
-                                    catch (Exception)
-                                    {
-                                        Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
-                                    }
+                                        my_return_value += "{";
 
+                                        my_return_value += "\"patient_id\":\"" + meta_info_data[i] + "\",";
+
+                                        string xml_return_value = p.GetRXInfo(Int32.Parse(meta_info_data[i]), Int32.Parse(facility_code));
+
+                                        my_return_value += "\"rxdata\":" + xml_return_value;
+                                        my_return_value += "},";
+                                    }
+                                    my_return_value = my_return_value.Remove(my_return_value.Length - 1, 1);
+                                    my_return_value += "]";
+                                    rx_xml = my_return_value;
+
+                                    int KrollDebug = Convert.ToInt32(ConfigurationSettings.AppSettings["KrollDebug"]);
+
+                                    if (KrollDebug == 1)
+                                    {
+                                        try
+                                        {
+                                            outputFile.WriteLine(rx_xml);
+                                            Logger.Info("RESPONSE_SUCCESS_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_SUCCESS);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            Logger.Info("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_CREATE_OUTPUT_FILE_FAIL);
+                                        }
+
+                                    }
+                                    patient_xml = rx_xml;
                                 }
-                                patient_xml = rx_xml;
                             }
+                            krmgr.UpdateKrollQueue(row["id"].ToString(), patient_xml, facilityxml, request_type, spc.MachineCode, spc.Storecode);
                         }
-                        krmgr.UpdateKrollQueue(row["id"].ToString(), patient_xml, facilityxml, request_type, spc.MachineCode, spc.Storecode);
+                        catch (Exception e)
+                        {
+                            Logger.Error("RESPONSE_FAILED_CODE: " + KrollManagerResponseCodes.GET_KROLL_QUEUE_FAIL);
+                            Logger.Error("Exception " + e.Message);
+                        }
                     }
                 }
 

@@ -22,10 +22,19 @@ namespace BackEnd.Tests
         public void TimerAnswersEachKrollRequestFromTheDatabase()
         {
             env.SetRegistry("SmartKroll", "user_name", "kroll", "store_code", "S100", "machine_id", "M1");
+            // the sample queue, after a type 4 row with no patients named, and with a type 0 row again at its end
+            JArray queue = JArray.Parse(File.ReadAllText(Path.Combine(TestEnvironment.Data, "kroll_queue.json")));
+            JToken unreadable = queue[3].DeepClone(), again = queue[0].DeepClone();
+            unreadable["id"] = "9"; unreadable["meta_info"] = ""; again["id"] = "5";
+            queue.Insert(0, unreadable);
+            queue.Add(again);
+            env.SetQueue("kroll_queue.json", queue);
             TestEnvironment.Tick(new SmartKrollMgr());
 
-            JObject[] rows = env.Queue("kroll_queue.json").Cast<JObject>().ToArray();
+            JObject[] rows = env.Queue("kroll_queue.json").Cast<JObject>().Skip(1).ToArray();
+            Assert.Equal("pending", (string)env.Queue("kroll_queue.json")[0]["status"]);
             Assert.All(rows, row => Assert.Equal("done", (string)row["status"]));
+            Assert.Equal("", (string)rows[4]["patient_data"]);
             Assert.Contains("<Name>Maple Grove Care</Name>", (string)rows[0]["facility_data"]);
             // no ref_facility_code: found by name, with its patients
             Assert.Contains("<Name>Lakeview Manor</Name>", (string)rows[1]["facility_data"]);
