@@ -111,7 +111,7 @@ namespace SmartPaperService
             Logger.Info("SmartPaperMgr Started");
             try
             {
-                tsInterval = new TimeSpan(0, 0, Convert.ToInt32(ConfigurationSettings.AppSettings["interval"]));
+                tsInterval = new TimeSpan(0, 0, int.Parse(ConfigurationSettings.AppSettings["interval"]));
 
             }
             catch (Exception ex)
@@ -126,7 +126,7 @@ namespace SmartPaperService
 
 
             IntervalTimer = new Timer(new TimerCallback(objtimer_Elapsed), null, tsInterval, tsInterval);
-            Logger.Info("SmartPaperMgr Paper Service Interval: " + tsInterval.Seconds + "Seconds");
+            Logger.Info("SmartPaperMgr Paper Service Interval: " + tsInterval.TotalSeconds + "Seconds");
 
 
         }
@@ -458,7 +458,7 @@ namespace SmartPaperService
 
                 try
                 {
-                   QosMode = ConfigurationSettings.AppSettings["QosMode"];
+                   QosMode = ConfigurationSettings.AppSettings["QosMode"] ?? "OFF";
 
                 }
                 catch (Exception e)
@@ -825,7 +825,7 @@ namespace SmartPaperService
                                                 {
                                                     if (queue.Tables["patientData"].Columns.Contains(drPPTFile["paper_field_name"].ToString()))
                                                     {
-                                                        if (drPage[drPPTFile["paper_field_name"].ToString()] != "")
+                                                        if (drPage[drPPTFile["paper_field_name"].ToString()].ToString() != "")
                                                         {
                                                             string patientitem = "";
                                                             if (AppVersion.Equals("1.3.3"))
@@ -842,7 +842,7 @@ namespace SmartPaperService
                                                                     if (drPPTFile["paper_field_name"].ToString().Equals("page_cnt"))
                                                                     {
                                                                         value = (int.Parse(value) + i).ToString();
-                                                                        page_count_p= int.Parse(value) + i;
+                                                                        page_count_p= int.Parse(value);
                                                                         Logger.Debug("PatientPageNum" + page_count_p.ToString());
                                                                     }
                                                                 }
@@ -1005,7 +1005,7 @@ namespace SmartPaperService
                                                                 Logger.Info("BackgroundFile - Uploading Start" + response);
 
                                                                 bool isUploaded = false;
-                                                                isUploaded = pg.CreatePaperInfo(FormPaperTypeCode, FormPageCode, response, DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss"), FormUnit, FormStoreCode, "SmartPaper", imm, "1", FormBatchCode, meta_data, FormPageVersionCode, queue_mode, page_count, page_count_p, queue_id);
+                                                                isUploaded = pg.CreatePaperInfo(FormPaperTypeCode, FormPageCode, response, DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss"), FormUnit, FormStoreCode, "SmartPaper", im, "1", FormBatchCode, meta_data, FormPageVersionCode, queue_mode, page_count, page_count_p, queue_id);
 
                                                                 if (isUploaded)
                                                                 {
@@ -1084,9 +1084,9 @@ namespace SmartPaperService
                                                                 }
 
 
-                                                                break;
-
                                                             }
+
+                                                            break;
 
                                                         }
                                                         else
@@ -1170,7 +1170,7 @@ namespace SmartPaperService
                                         string slipfile = PrintPDfPath + "\\Paper-" + queue_id + "-" + FormBatchCode + ".pdf";
 
 
-                                        if (PaperOutPutTray != "-1")
+                                        if (PackingSlipOutPutTray != "-1")
                                         {
                                             Logger.Info("PrintPackingSlip Print Started");
                                                 SmartPDFLib.PDFPrint prn = new PDFPrint();
@@ -1190,7 +1190,7 @@ namespace SmartPaperService
 
                                 //update Queue Log
                                 string QueueLogName = @"C:\\logs\Queue-" + queue_id + ".log";
-                                File.Copy(strLogPath, QueueLogName);
+                                File.Copy(strLogPath, QueueLogName, true);
 
                                  pg.UpdatePaperQueueStatus(FormStoreCode, FormPaperTypeCode
                                                                         , FormPageCode, spc.MachineCode,
@@ -1249,6 +1249,7 @@ namespace SmartPaperService
             {
                 System.Threading.Thread.Sleep(10);
             }
+            p1.Dispose();
             if (File.Exists(jpgname))
             {
             }
@@ -1387,6 +1388,7 @@ namespace SmartPaperService
                             {
 
                                 Logger.Info("Control File Generated Failed" + last_page_address);
+                                returnRow = null;
                             }
 
                         }
@@ -1395,7 +1397,8 @@ namespace SmartPaperService
                             Logger.Info("Control File not required for First License" + last_page_address + ".");
                         }
 
-
+                        if (!licenseFileDownloaded)
+                            returnRow = null;
 
                        Logger.Info("Download License Process Complete......");
 

@@ -71,6 +71,7 @@ namespace BackEnd.Tests
             env.SetQueue("paper_queue.json", new JArray(Order("21")));
             int patternJobs = CupsJobs("Pattern"), slipJobs = CupsJobs("PDF");
             File.WriteAllText("C:/logs/queue.log", "an earlier order\n");   // where NLog writes
+            File.WriteAllText("C:/logs/Queue-21.log", "an earlier order\n");   // the log of an earlier pass of this order
             Tick();
 
             string[] addresses = { "71.0.12.4", "71.0.12.5", "71.0.12.6", "71.0.12.7" };
