@@ -83,6 +83,7 @@ namespace SmartReportService
         /// </summary>
         protected override void OnStop()
         {
+            IntervalTimer?.Dispose();
             Logger.Info("SmartReportManager service Stopped.");
         }
 
@@ -450,6 +451,9 @@ namespace SmartReportService
 
                     FileInfo file = new FileInfo(Path.GetDirectoryName((Assembly.GetAssembly(typeof(SmartAppManager))).Location) + "/TempImages/" + PNGimage);
                     Print(file, dr["printer_name"].ToString(), int.Parse(dr["tray_label"].ToString()));
+                    g.Dispose();
+                    image.Dispose();
+                    ms.Dispose();
 
                     PrintSuccess = true;
                     Logger.Info("RESPONSE_SUCCESS_CODE: " + SmartPaper.API.ResponseCodes.ReportManagerResponseCodes.PRINT_FILE_SUCCESS);
@@ -630,11 +634,13 @@ namespace SmartReportService
                 }
                 pd.EndPrint += new PrintEventHandler(pd_EndPrint);
                 pd.Print();
+                pd.Dispose();
                 Logger.Info("RESPONSE_SUCCESS_CODE: " + SmartPaper.API.ResponseCodes.ReportManagerResponseCodes.PRINT_SUCCESS);
             }
             catch (Exception ex)
             {
                 Logger.Error("RESPONSE_FAILED_CODE: " + SmartPaper.API.ResponseCodes.ReportManagerResponseCodes.PRINT_FAIL + " Exception: " + ex.Message);
+                throw;
             }
         }
 
@@ -658,7 +664,7 @@ namespace SmartReportService
                                 + ",IsBusy=" + LocalPrinter.IsBusy.ToString()
                                 + ",IsNotAvailable=" + LocalPrinter.IsNotAvailable.ToString()
                                 + ",IsQueued=" + LocalPrinter.IsQueued.ToString()
-                                , ",IsTonerLow=" + LocalPrinter.IsTonerLow.ToString()
+                                + ",IsTonerLow=" + LocalPrinter.IsTonerLow.ToString()
                                 + ",IsPowerSaveOn=" + LocalPrinter.IsPowerSaveOn.ToString()
                                 + ",IsDirect=" + LocalPrinter.IsDirect.ToString()
                          );
@@ -701,6 +707,8 @@ namespace SmartReportService
                 nv.Add("IsWarmingUp", LocalPrinter.IsWarmingUp.ToString());
                 nv.Add("PrintingIsCancelled", LocalPrinter.PrintingIsCancelled.ToString());
                 Logger.Info("Start to count job=TEST2 ..");
+                LocalPrinter.Dispose();
+                print_server.Dispose();
                 return nv;
             }
             catch (Exception ex) { Logger.Error("Exception: " + ex.Message); return null; }
@@ -992,6 +1000,7 @@ namespace SmartReportService
                                             Logger.Trace("CheckMark Icon: " + pngfilepath);
                                             Icon img = new Icon(pngfilepath);
                                             g.DrawIcon(img, x, y);
+                                            img.Dispose();
                                         }
                                         else
                                         {
@@ -999,15 +1008,16 @@ namespace SmartReportService
                                             float yData1 = (float)Convert.ToDouble(baItem.y.ToString());
                                             float widthData1 = (float)Convert.ToDouble(baItem.width.ToString());
                                             float heightData1 = (float)Convert.ToDouble(baItem.height.ToString());
-                                            g.DrawString(label, new Font("Arial", 8f, FontStyle.Regular), new SolidBrush(Color.Black), new RectangleF(xData1, yData1, widthData1, heightData1));
+                                            g.DrawString(baItem.value, new Font("Arial", 8f, FontStyle.Regular), new SolidBrush(Color.Black), new RectangleF(xData1, yData1, widthData1, heightData1));
                                         }
                                     }
                                 }
                                
 
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Logger.Error("Exception: " + ex.Message);
                             }
                         }
                     }

@@ -15,8 +15,11 @@ namespace System.Printing
         NotAvailable = 4096, Waiting = 8192, Processing = 16384, WarmingUp = 65536, TonerLow = 131072, DoorOpen = 4194304, PowerSave = 16777216
     }
 
-    public class LocalPrintServer
+    public class LocalPrintServer : IDisposable
     {
+        /// <summary>Nothing to release: no spooler handle is held here</summary>
+        public void Dispose() { }
+
         public PrintQueue GetPrintQueue(string printQueueName)
         {
             return new PrintQueue(printQueueName);
@@ -29,7 +32,7 @@ namespace System.Printing
         public DateTime TimeJobSubmitted { get; internal set; }
     }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         // CUPS printer-state-reasons (without their -error, -warning or -report ending) that set each status
         private static readonly Dictionary<string, PrintQueueStatus> Reasons = new Dictionary<string, PrintQueueStatus>
@@ -109,5 +112,8 @@ namespace System.Printing
         public bool IsDirect { get { return Regex.IsMatch(options["device-uri"], "^(usb|parallel|serial):"); } }
         /// <summary>CUPS refuses new jobs for it</summary>
         public bool PrintingIsCancelled { get { return !IsQueued; } }
+
+        /// <summary>Nothing to release: the state was read from CUPS when it was made</summary>
+        public void Dispose() { }
     }
 }

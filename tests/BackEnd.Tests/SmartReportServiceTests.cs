@@ -40,6 +40,9 @@ namespace BackEnd.Tests
             if (Directory.Exists("TempImages"))
                 Directory.Delete("TempImages", true);
             int jobs = CupsJobs();
+            JArray queue = env.Queue("print_queue.json");
+            ((JArray)queue[1]["keyboard_meta"][0]["ba_meta"]).Add(JObject.Parse("{ x: '300', y: '780', width: '200', height: '40', is_type: 3, value: 'Seen by nurse' }"));
+            env.SetQueue("print_queue.json", queue);
             SmartAppManager manager = new SmartAppManager();
             manager.objtimer_Elapsed(null);   // the pages of one kind (pen or keyboard)
             manager.objtimer_Elapsed(null);   // the pages of the other kind
@@ -56,6 +59,9 @@ namespace BackEnd.Tests
             Assert.True(Inked("71_0_12_4-12.png", 350, 500));
             Assert.True(Inked("71_0_12_4-12.png", 250, 650));
             Assert.False(Inked("71_0_12_4-12.png", 250, 800));
+            // the text of a keyboard item that is neither strokes nor a check mark
+            using (Bitmap page = new Bitmap("TempImages/71_0_12_4-12.png"))
+                Assert.Contains(Enumerable.Range(300, 80), x => page.GetPixel(x, 787).GetBrightness() < 0.6);
         }
     }
 }
