@@ -813,7 +813,7 @@ namespace SmartPaperService
                                             throw new ArgumentException("Invalid form file name: " + PdfOutFileName);
                                         }
 
-                                        File.Copy(pattern_file_path1, resident_file_path1);
+                                        File.Copy(pattern_file_path1, resident_file_path1, true);
 
                                         if (File.Exists(resident_file_path1))
                                         {

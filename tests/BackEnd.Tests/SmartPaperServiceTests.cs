@@ -71,7 +71,10 @@ namespace BackEnd.Tests
             env.SetQueue("paper_queue.json", new JArray(Order("21")));
             int patternJobs = CupsJobs("Pattern"), slipJobs = CupsJobs("PDF");
             File.WriteAllText("C:/logs/queue.log", "an earlier order\n");   // where NLog writes
-            File.WriteAllText("C:/logs/Queue-21.log", "an earlier order\n");   // the log of an earlier pass of this order
+            // what an earlier pass of this order left: its log and its first form
+            File.WriteAllText("C:/logs/Queue-21.log", "an earlier order\n");
+            Directory.CreateDirectory("PrintFiles");
+            File.WriteAllText("PrintFiles/Paper-21-1-MAR2-P101.pdf", "an earlier order");
             Tick();
 
             string[] addresses = { "71.0.12.4", "71.0.12.5", "71.0.12.6", "71.0.12.7" };
