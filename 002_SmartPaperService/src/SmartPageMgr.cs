@@ -663,6 +663,7 @@ namespace SmartPaperService
 
 
                                 Logger.Error("*****Step " + QueueStep + ": Error Code:" + QueueErrorCode + " Paper Form Downloading -Failed:  ***** " + ex.Message);
+                                continue;
 
 
 

@@ -139,12 +139,16 @@ namespace ApiServer
             return new JArray(rows.Where(row => shape(row) == next));
         }
 
-        /// <summary>The oldest pending order of the store: the order, its residents and its form's fields</summary>
+        /// <summary>
+        /// A pending order of the store, the pending orders taking turns (one that fails stays pending): the order,
+        /// its residents and its form's fields
+        /// </summary>
         private JToken PaperOrder(JObject body)
         {
-            JObject order = (JObject)Pending("paper_queue.json", body).FirstOrDefault();
-            if (order == null)
+            JArray pending = (JArray)Pending("paper_queue.json", body);
+            if (pending.Count == 0)
                 return new JObject();
+            JObject order = (JObject)pending[turn++ % pending.Count];
             JObject orderData = (JObject)order.DeepClone();
             orderData.Remove("patients");
             orderData.Remove("fields");
