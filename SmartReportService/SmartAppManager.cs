@@ -321,7 +321,7 @@ namespace SmartReportService
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
                     Logger.Info("Print in Process Step 0");
-                    string PrintText = DateTime.Now.AddHours(-2).ToString("dd-MMM-yyyy HH:mm:ss").ToString();
+                    string PrintText = DateTime.Now.AddHours(-2).ToString("dd-MMM-yyyy HH:mm:ss");
                     Point pt1 = new Point(255, 914);
                     //! cassette.print_width will be 720, it is A5 size.
                     if (image.Width > 720) //! For A4 page 
@@ -350,8 +350,7 @@ namespace SmartReportService
                     StringFormat stringFormat = new StringFormat(StringFormat.GenericTypographic);
                     try
                     {
-                        string datetime = String.Concat(dr["facility_name"]?.ToString(), " ", dr["unit_name"]?.ToString(), " ", DateTime.Now.AddHours(-0).ToString("dd-MMM-yyyy HH:mm:ss").ToString());
-                        PrintText = datetime;
+                        PrintText = String.Concat(dr["facility_name"]?.ToString(), " ", dr["unit_name"]?.ToString(), " ", DateTime.Now.AddHours(-0).ToString("dd-MMM-yyyy HH:mm:ss"));
                         Logger.Info("Print Time " + PrintText);
                         g.DrawString(PrintText, new Font("Arial", cassetteFont, FontStyle.Regular), new SolidBrush(Color.Black), pt1, stringFormat);
                         if (dr.Table.Columns.Contains("printPageFieldsData"))
@@ -368,8 +367,7 @@ namespace SmartReportService
                     }
                     catch (Exception eme)
                     {
-                        string datetime = String.Concat(dr["facility_name"]?.ToString(), " ", dr["unit_name"]?.ToString(), " ", DateTime.Now.AddHours(-0).ToString("dd-MMM-yyyy HH:mm:ss").ToString());
-                        PrintText = datetime;
+                        PrintText = String.Concat(dr["facility_name"]?.ToString(), " ", dr["unit_name"]?.ToString(), " ", DateTime.Now.AddHours(-0).ToString("dd-MMM-yyyy HH:mm:ss"));
                         Logger.Info("Print Time: " + PrintText);
                         g.DrawString(PrintText, new Font("Arial", cassetteFont, FontStyle.Regular), new SolidBrush(Color.Black), pt1, stringFormat);
 
@@ -390,15 +388,14 @@ namespace SmartReportService
                         Logger.Info("Print in Process Step 1");
                         int factor = 1;
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                        string[] file_datas1 = dr["file_data"].ToString().Split(',');
                         Logger.Info("Print in Process Step 2");
-                        for (int n = 0; n < file_datas1.Length; n = n + 2)
+                        for (int n = 0; n < file_datas.Length; n = n + 2)
                         {
-                            float startX = float.Parse(file_datas1[n].Split(' ')[0]);
-                            float startY = float.Parse(file_datas1[n].Split(' ')[1]);
-                            float endX = float.Parse(file_datas1[n + 1].Split(' ')[0]);
-                            float endY = float.Parse(file_datas1[n + 1].Split(' ')[1]);
-                            g.DrawLine(penC, Convert.ToSingle(startX) / factor, Convert.ToSingle(startY) / factor, Convert.ToSingle(endX) / factor, Convert.ToSingle(endY) / factor);
+                            float startX = float.Parse(file_datas[n].Split(' ')[0]);
+                            float startY = float.Parse(file_datas[n].Split(' ')[1]);
+                            float endX = float.Parse(file_datas[n + 1].Split(' ')[0]);
+                            float endY = float.Parse(file_datas[n + 1].Split(' ')[1]);
+                            g.DrawLine(penC, startX / factor, startY / factor, endX / factor, endY / factor);
                         }
                         Logger.Debug("Print in Process Step 3");
                     }
@@ -506,7 +503,7 @@ namespace SmartReportService
                         Logger.Info("Step4 ConvertToPDF.");
                         string metadatajsonoutput = JsonConvert.SerializeObject(dr["metadata"], Newtonsoft.Json.Formatting.Indented).Trim();
                         Logger.Info("Step5 ConvertToPDF.");
-                        JArray js1 = (JArray)JArray.Parse(metadatajsonoutput);
+                        JArray js1 = JArray.Parse(metadatajsonoutput);
                         Logger.Info("Step6 ConvertToPDF.");
                         patientcode = js1[0]["patient_code"].ToString();
                         Logger.Info("Step7 ConvertToPDF.");
@@ -843,7 +840,7 @@ namespace SmartReportService
             try
             {
                 string outputjson = JsonConvert.SerializeObject(dr["printPageFieldsData"], Newtonsoft.Json.Formatting.Indented).Trim();
-                JArray dynObj = (JArray)JArray.Parse(outputjson);
+                JArray dynObj = JArray.Parse(outputjson);
                 if (dynObj.Count > 0)
                 {
                     foreach (var item in dynObj)
@@ -928,7 +925,7 @@ namespace SmartReportService
                 {
 
                     string outputjson = JsonConvert.SerializeObject(dr["keyboard_meta"], Newtonsoft.Json.Formatting.Indented).Trim();
-                    JArray dynObj = (JArray)JArray.Parse(outputjson);
+                    JArray dynObj = JArray.Parse(outputjson);
                     if (dynObj.Count > 0)
                     {
                         string label = "";
@@ -938,10 +935,8 @@ namespace SmartReportService
 
                         foreach (var item in dynObj)
                         {
-                            var v = (object)item;
                             //! Convert Object to KeyboardObject class
-                            keyboardData = JsonConvert.DeserializeObject<KeyboardData>(v.ToString());
-                            keyboardData = JsonConvert.DeserializeObject<KeyboardData>(v.ToString());
+                            keyboardData = JsonConvert.DeserializeObject<KeyboardData>(item.ToString());
 
 
                             try
@@ -1036,17 +1031,16 @@ namespace SmartReportService
                 uint redC = (uint)(colorC & 0xFF0000) >> 16;
                 uint greenC = (uint)(colorC & 0x00FF00) >> 8;
                 Pen penC = new Pen(Color.FromArgb((int)(colorC & 0x0000FF), (int)greenC, (int)redC), 1);
-                var FileDatasCount = coordinates.ToString().Split(',').Length;
                 int factor = 1;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                var file_datas = coordinates.ToString().Split(',');
+                var file_datas = coordinates.Split(',');
                 for (int n = 0; n < file_datas.Length; n = n + 2)
                 {
                     float startX = float.Parse(file_datas[n].Split(' ')[0]);
                     float startY = float.Parse(file_datas[n].Split(' ')[1]);
                     float endX = float.Parse(file_datas[n + 1].Split(' ')[0]);
                     float endY = float.Parse(file_datas[n + 1].Split(' ')[1]);
-                    g.DrawLine(penC, Convert.ToSingle(startX) / factor, Convert.ToSingle(startY) / factor, Convert.ToSingle(endX) / factor, Convert.ToSingle(endY) / factor);
+                    g.DrawLine(penC, startX / factor, startY / factor, endX / factor, endY / factor);
                 }
             }
             catch(Exception ex)
@@ -1066,7 +1060,7 @@ namespace SmartReportService
 
 
                 string paperTypeFieldsDataJson = JsonConvert.SerializeObject(dr["paperTypeFieldsData"], Newtonsoft.Json.Formatting.Indented).Trim();
-                JArray dynObjPaperFieldsData = (JArray)JArray.Parse(paperTypeFieldsDataJson);
+                JArray dynObjPaperFieldsData = JArray.Parse(paperTypeFieldsDataJson);
                 if (dynObjPaperFieldsData.Count > 0)
                 {
                     foreach (var item in dynObjPaperFieldsData)
@@ -1101,18 +1095,17 @@ namespace SmartReportService
                 int colorC = 9109545;
                 uint redC = (uint)(colorC & 0xFF0000) >> 16;
                 uint greenC = (uint)(colorC & 0x00FF00) >> 8;
-                Pen penC = new Pen(Color.FromArgb((int)(colorC & 0x0000FF), (int)greenC, (int)redC), (float)lineThick);
-                var FileDatasCount = coordinates.ToString().Split(',').Length;
+                Pen penC = new Pen(Color.FromArgb((int)(colorC & 0x0000FF), (int)greenC, (int)redC), lineThick);
                 int factor = 1;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                var file_datas = coordinates.ToString().Split(',');
+                var file_datas = coordinates.Split(',');
                 for (int n = 0; n < file_datas.Length; n = n + 2)
                 {
                     float startX = float.Parse(file_datas[n].Split(' ')[0]);
                     float startY = float.Parse(file_datas[n].Split(' ')[1]);
                     float endX = float.Parse(file_datas[n + 1].Split(' ')[0]);
                     float endY = float.Parse(file_datas[n + 1].Split(' ')[1]);
-                    g.DrawLine(penC, Convert.ToSingle(startX) / factor, Convert.ToSingle(startY) / factor, Convert.ToSingle(endX) / factor, Convert.ToSingle(endY) / factor);
+                    g.DrawLine(penC, startX / factor, startY / factor, endX / factor, endY / factor);
                 }
             }
             catch (Exception ex)
@@ -1129,7 +1122,7 @@ namespace SmartReportService
                 {
 
                     string outputjson = JsonConvert.SerializeObject(dr["paper_data"], Newtonsoft.Json.Formatting.Indented).Trim();
-                    JArray dynObj = (JArray)JArray.Parse(outputjson); 
+                    JArray dynObj = JArray.Parse(outputjson); 
                     if (dynObj.Count > 0)
                     {
                         PaperData paperData = new PaperData();
