@@ -555,7 +555,7 @@ namespace SmartPaperService
                         {
                             if (File.Exists(strLogPath))
                             {
-                                File.Delete(@"C:\\logs\queue.log");
+                                File.Delete(strLogPath);
                             }
                         }
                         catch (Exception ex)
@@ -747,7 +747,7 @@ namespace SmartPaperService
 
 
                                 queue_mode = "";
-                                int resident_page_no = 0;
+                                int field_no = 0;
 
                                 if (drPage["patient_fname"].ToString() != "")
                                 {
@@ -886,10 +886,10 @@ namespace SmartPaperService
                                                                 );
                                                             }
 
-                                                            pagedata.Add("field-" + resident_page_no.ToString(), patientitem);
+                                                            pagedata.Add("field-" + field_no.ToString(), patientitem);
 
                                                             Logger.Trace("FieldInfo" + patientitem);
-                                                            resident_page_no++;
+                                                            field_no++;
                                                         }
                                                         else
                                                             Logger.Error("FieldInfo" + drPPTFile["paper_field_name"].ToString() + "information missing");
@@ -1233,9 +1233,9 @@ namespace SmartPaperService
             System.IO.StreamWriter file = File.CreateText(batfile);
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
 
-            string command3 = "..\\PDF2JPEG.Bat  \"" + jpgname + " \" \"" + PdfFile + "\" " + pagenum.ToString() + " " + pagenum.ToString();
+            string command = "..\\PDF2JPEG.Bat  \"" + jpgname + " \" \"" + PdfFile + "\" " + pagenum.ToString() + " " + pagenum.ToString();
 
-            file.WriteLine(command3);
+            file.WriteLine(command);
             file.Close();
             startInfo.FileName = "cmd.exe";
             startInfo.Arguments = "/c \"" + batfile + "\"";
