@@ -929,7 +929,7 @@ namespace SmartReportService
                     if (dynObj.Count > 0)
                     {
                         string label = "";
-                        string lablavlue = "";
+                        string labelValue = "";
                         KeyboardData keyboardData = new KeyboardData();
 
 
@@ -947,18 +947,18 @@ namespace SmartReportService
                                     {
                                         if (item1.label != "" && item1.value != "")
                                         {
-                                            lablavlue = item1.label + ": ";
+                                            labelValue = item1.label + ": ";
                                         }
 
                                         if (item1.value != "")
                                         {
-                                            label = label + lablavlue + item1.value + "\n";
+                                            label = label + labelValue + item1.value + "\n";
                                         }
                                         else
                                         {
                                             label = label + "\n";
                                         }
-                                        lablavlue = "";
+                                        labelValue = "";
                                     }
                                 }
                                 float xData = (float)Convert.ToDouble(keyboardData.x.ToString());
@@ -1053,10 +1053,10 @@ namespace SmartReportService
         {
             try
             {
-                string metaDataJason = JsonConvert.SerializeObject(dr["metadata"], Newtonsoft.Json.Formatting.Indented).Trim();
-                JArray jArrayMetaData = JArray.Parse(metaDataJason);
+                string metaDataJson = JsonConvert.SerializeObject(dr["metadata"], Newtonsoft.Json.Formatting.Indented).Trim();
+                JArray jArrayMetaData = JArray.Parse(metaDataJson);
 
-                Logger.Info("JS-MetaData: " +metaDataJason);
+                Logger.Info("JS-MetaData: " +metaDataJson);
 
 
                 string paperTypeFieldsDataJson = JsonConvert.SerializeObject(dr["paperTypeFieldsData"], Newtonsoft.Json.Formatting.Indented).Trim();
