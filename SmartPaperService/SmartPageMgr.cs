@@ -137,7 +137,7 @@ namespace SmartPaperService
 
             Logger.Info("SmartPaperMgr  pulling Paper Queue Processing Start");
 
-            IntervalTimer.Change(-1, -1);
+            IntervalTimer.Change(Timeout.Infinite, Timeout.Infinite);
             int vprintStep = 1;
             if (!IsProcessing)
             {
