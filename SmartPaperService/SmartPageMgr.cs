@@ -779,8 +779,7 @@ namespace SmartPaperService
                                     {
 
 
-                                        DataTable patientdata = new DataTable();
-                                        patientdata = queue.Tables["patientData"].Clone();
+                                        DataTable patientdata = queue.Tables["patientData"].Clone();
                                         patientdata.ImportRow(drPage);
                                         meta_data = JsonConvert.SerializeObject(patientdata, Newtonsoft.Json.Formatting.Indented);
 
